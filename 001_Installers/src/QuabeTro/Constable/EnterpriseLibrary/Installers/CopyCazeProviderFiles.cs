@@ -379,6 +379,7 @@ namespace QuabeTro.Constable.EnterpriseLibrary.Installers
 			if (!IsThisRunningFromCorrectLocation())
 			{
 				ShowRtfMessageBox("QuabeTro.Constable.EnterpriseLibrary.Installers.s_InvalidInstallLocation.rtf");
+				_searching = false;
 				Close();
 				return;
 			}
@@ -386,6 +387,7 @@ namespace QuabeTro.Constable.EnterpriseLibrary.Installers
 			if (!IsCazeInstalled())
 			{
 				ShowRtfMessageBox("QuabeTro.Constable.EnterpriseLibrary.Installers.s_CazeNotInstalled.rtf");
+				_searching = false;
 				Close();
 				return;
 			}
