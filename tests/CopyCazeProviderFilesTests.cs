@@ -60,6 +60,12 @@ namespace QuabeTro.Constable.EnterpriseLibrary.Installers.Tests
 			return Ui.Find(_dialog, name);
 		}
 
+		/// <summary>Clicks a button once the current timer tick is over, so that a dialog that it opens can be driven.</summary>
+		private void Click(string button)
+		{
+			_dialog.BeginInvoke(new MethodInvoker(((Button) Control(button)).PerformClick));
+		}
+
 		private string InfoText
 		{
 			get { return ((RichTextLabel) Control("_infoText")).RtfResourceName; }
@@ -159,11 +165,10 @@ namespace QuabeTro.Constable.EnterpriseLibrary.Installers.Tests
 				deep = Path.Combine(deep, "d");
 			EntLib(deep);
 			RecordTarget(Path.Combine(_scratch, "QuabeTro"));
-			string label = null;
 			Assert.Equal(2, Show(
 				delegate (Form top)
 				{
-					label = Control("_searchDirectoryLabel").Text;
+					string label = Control("_searchDirectoryLabel").Text;
 					if (label == null || !label.StartsWith("Searching "))
 						return false;
 					_dialog.Close();
@@ -184,7 +189,7 @@ namespace QuabeTro.Constable.EnterpriseLibrary.Installers.Tests
 				Idle(delegate
 				{
 					Control("_entLibInstallDir").Text = plain;
-					_dialog.BeginInvoke(new MethodInvoker(((Button) Control("_browseEntLibInstallDir")).PerformClick));
+					Click("_browseEntLibInstallDir");
 				}),
 				delegate (Form top)
 				{
@@ -198,18 +203,24 @@ namespace QuabeTro.Constable.EnterpriseLibrary.Installers.Tests
 				Idle(delegate { Assert.Equal(taken, Control("_copyCazeProvider").Visible); })));
 		}
 
-		[Fact]
-		public void CopyCopiesTheProviderFilesAndRecordsTheTarget()
+		[Theory]
+		[InlineData(false, "s_CopyFilesSuccessful.rtf")]
+		[InlineData(true, "s_CannotCopyFiles.rtf")]
+		public void CopyShowsWhetherTheProviderFilesWereCopiedToTheTarget(bool targetIsAFile, string message)
 		{
 			string target = Path.Combine(EntLib("EntLib"), "QuabeTro");
+			if (targetIsAFile)
+				File.WriteAllText(target, "");
 			Assert.Equal(3, Show(
 				Idle(delegate { Control("_entLibInstallDir").Text = Path.GetDirectoryName(target); }),
-				Idle(delegate { _dialog.BeginInvoke(new MethodInvoker(((Button) Control("_copyCazeProvider")).PerformClick)); }),
+				Idle(delegate { Click("_copyCazeProvider"); }),
 				Answer(typeof(RtfMessageBox), DialogResult.OK, delegate (Form box)
 				{
-					Assert.Equal(Resources + "s_CopyFilesSuccessful.rtf", ((RtfMessageBox) box).Message.RtfResourceName);
+					Assert.Equal(Resources + message, ((RtfMessageBox) box).Message.RtfResourceName);
 					Assert.Contains(target, Ui.Text(box));
 				})));
+			if (targetIsAFile)
+				return;
 			foreach (string file in new string[] {
 				"QuabeTro.Constable.EnterpriseLibrary/StandIn.txt",
 				"QuabeTro.Constable.EnterpriseLibrary.Design/StandIn.txt",
@@ -219,21 +230,6 @@ namespace QuabeTro.Constable.EnterpriseLibrary.Installers.Tests
 				"MASTER-CAZE-EntLib.suo" })
 				Assert.True(File.Exists(Path.Combine(target, file)), file);
 			Assert.Equal(target, Registry.LocalMachine.OpenSubKey(@"Software\QuabeTro\Constable\EntLib").GetValue("EntLibTargetDirs"));
-		}
-
-		[Fact]
-		public void CopyThatCannotWriteTheTargetSaysSo()
-		{
-			string entLib = EntLib("EntLib");
-			File.WriteAllText(Path.Combine(entLib, "QuabeTro"), "");
-			Assert.Equal(3, Show(
-				Idle(delegate { Control("_entLibInstallDir").Text = entLib; }),
-				Idle(delegate { _dialog.BeginInvoke(new MethodInvoker(((Button) Control("_copyCazeProvider")).PerformClick)); }),
-				Answer(typeof(RtfMessageBox), DialogResult.OK, delegate (Form box)
-				{
-					Assert.Equal(Resources + "s_CannotCopyFiles.rtf", ((RtfMessageBox) box).Message.RtfResourceName);
-					Assert.Contains(Path.Combine(entLib, "QuabeTro"), Ui.Text(box));
-				})));
 		}
 
 		[Fact]

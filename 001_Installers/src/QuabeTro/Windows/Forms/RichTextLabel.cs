@@ -43,9 +43,7 @@ namespace QuabeTro.Windows.Forms
 				return;
 
 			Select(index, oldText.Length);
-			ReadOnly = false;
 			SelectedText = newText;
-			ReadOnly = true;
 		}
 	}
 }

@@ -26,7 +26,6 @@ namespace QuabeTro.Windows.Forms
 			_ok.Text = "OK";
 
 			AcceptButton = _ok;
-			CancelButton = _ok;
 			BackColor = SystemColors.Window;
 			ClientSize = new Size(480, 184);
 			Controls.Add(Message);
@@ -34,7 +33,6 @@ namespace QuabeTro.Windows.Forms
 			FormBorderStyle = FormBorderStyle.FixedDialog;
 			MaximizeBox = false;
 			MinimizeBox = false;
-			ShowInTaskbar = false;
 			StartPosition = FormStartPosition.CenterParent;
 			Text = ProductName;
 		}
