@@ -216,8 +216,9 @@ namespace QuabeTro.Constable.EnterpriseLibrary.Installers.Tests
 				Idle(delegate { Click("_copyCazeProvider"); }),
 				Answer(typeof(RtfMessageBox), DialogResult.OK, delegate (Form box)
 				{
-					Assert.Equal(Resources + message, ((RtfMessageBox) box).Message.RtfResourceName);
-					Assert.Contains(target, Ui.Text(box));
+					RichTextLabel text = ((RtfMessageBox) box).Message;
+					Assert.Equal(Resources + message, text.RtfResourceName);
+					Assert.Contains(target, text.Text);
 				})));
 			if (targetIsAFile)
 				return;

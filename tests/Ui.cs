@@ -54,11 +54,9 @@ namespace QuabeTro.Constable.EnterpriseLibrary.Installers.Tests
 			return parent.Controls.Find(name, true)[0];
 		}
 
-		/// <summary>The text of a message box, or of an RtfMessageBox.</summary>
+		/// <summary>The text of a message box, which Mono keeps in a private field.</summary>
 		public static string Text(Form box)
 		{
-			if (box is QuabeTro.Windows.Forms.RtfMessageBox)
-				return ((QuabeTro.Windows.Forms.RtfMessageBox) box).Message.Text;
 			return (string) box.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(box);
 		}
 
