@@ -30,7 +30,10 @@ namespace QuabeTro.Constable.EnterpriseLibrary.Installers.Tests
 
 		internal static void RegisterCaze(string installDir)
 		{
-			Registry.LocalMachine.CreateSubKey(@"SOFTWARE\QuabeTro\Constable").SetValue("InstallDir", installDir);
+			RegistryKey key = Registry.LocalMachine.CreateSubKey(@"SOFTWARE\QuabeTro\Constable");
+			key.SetValue("InstallDir", installDir);
+			// Mono writes its store a few seconds later; the Shell that the setup action starts reads it at once.
+			key.Flush();
 		}
 
 		/// <summary>Records a copy target, as an earlier copy did.</summary>
