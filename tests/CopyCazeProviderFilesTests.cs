@@ -1,4 +1,5 @@
 using System;
+using System.Diagnostics;
 using System.IO;
 using System.Windows.Forms;
 using Microsoft.Win32;
@@ -158,6 +159,22 @@ namespace QuabeTro.Constable.EnterpriseLibrary.Installers.Tests
 			string entLib = EntLib("EntLib");
 			RecordTarget(Path.Combine(entLib, "QuabeTro"));
 			Assert.Equal(1, Show(Idle(delegate { Assert.Equal(entLib, Control("_entLibInstallDir").Text); })));
+		}
+
+		[Fact]
+		public void SearchGoesOnPastAFolderThatCannotBeRead()
+		{
+			string locked = Path.Combine(_scratch, "Locked");
+			RecordTarget(locked);
+			Process.Start("chmod", "000 \"" + locked + "\"").WaitForExit();
+			try
+			{
+				Assert.Equal(1, Show(Idle(delegate { Assert.Equal(Resources + "s_EntLibInstallDirNotFound.rtf", InfoText); })));
+			}
+			finally
+			{
+				Process.Start("chmod", "755 \"" + locked + "\"").WaitForExit();
+			}
 		}
 
 		[Fact]

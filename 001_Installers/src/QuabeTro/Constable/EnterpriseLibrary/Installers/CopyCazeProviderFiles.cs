@@ -349,7 +349,15 @@ namespace QuabeTro.Constable.EnterpriseLibrary.Installers
 			if (!recurse)
 				return null;
 
-			string[] subDirs = Directory.GetDirectories(rootDirectory);
+			string[] subDirs;
+			try
+			{
+				subDirs = Directory.GetDirectories(rootDirectory);
+			}
+			catch (UnauthorizedAccessException)
+			{
+				return null;
+			}
 			foreach (string d in subDirs)
 			{
 				string subDir = GetEntLibInstallDirectory(d, true);
