@@ -6,11 +6,11 @@
 #   bash start.sh installutil  the setup custom action, through Mono's installutil
 set -e
 cd "$(dirname "$0")"
-dotnet build -nologo -v q 002_QuabeTroConstableEnterpriseLibra
+dotnet build -nologo -v q QuabeTro.Constable.EnterpriseLibrary.Installers.Shell
 rm -rf build/dist build/EntLib
 mkdir -p build/dist/bin
 cp -r stubs/CazeProvider/. build/dist/
-cp 002_QuabeTroConstableEnterpriseLibra/bin/Debug/net48/* build/dist/bin/
+cp QuabeTro.Constable.EnterpriseLibrary.Installers.Shell/bin/Debug/net48/* build/dist/bin/
 cp -r stubs/EntLib build/EntLib
 export MONO_REGISTRY_PATH="$PWD/build/registry"
 csharp -e "Microsoft.Win32.Registry.LocalMachine.CreateSubKey(@\"SOFTWARE\QuabeTro\Constable\").SetValue(\"InstallDir\", @\"$PWD/stubs/Caze\");"
