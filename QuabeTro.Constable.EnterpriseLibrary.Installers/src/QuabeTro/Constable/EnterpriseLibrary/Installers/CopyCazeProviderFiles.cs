@@ -22,7 +22,7 @@ namespace QuabeTro.Constable.EnterpriseLibrary.Installers
 		private System.Windows.Forms.Label _entLibInstallDirLabel;
 		private System.Windows.Forms.TextBox _entLibInstallDir;
 		private System.Windows.Forms.Button _browseEntLibInstallDir;
-		private QuabeTro.Windows.Forms.RichTextLabel richTextLabel2;
+		private QuabeTro.Windows.Forms.RichTextLabel _copyrightText;
 		private QuabeTro.Windows.Forms.RichTextLabel _overviewText;
 		private System.Windows.Forms.Button _copyCazeProvider;
 		private QuabeTro.Windows.Forms.RichTextLabel _copyCazeProviderLabel;
@@ -93,7 +93,7 @@ namespace QuabeTro.Constable.EnterpriseLibrary.Installers
       this._viewReadMe = new System.Windows.Forms.LinkLabel();
       this._entLibInstallDir = new System.Windows.Forms.TextBox();
       this._entLibInstallDirLabel = new System.Windows.Forms.Label();
-      this.richTextLabel2 = new QuabeTro.Windows.Forms.RichTextLabel();
+      this._copyrightText = new QuabeTro.Windows.Forms.RichTextLabel();
       this._initTimer = new System.Windows.Forms.Timer(this.components);
       this._infoText = new QuabeTro.Windows.Forms.RichTextLabel();
       this._copyCazeProviderLabel = new QuabeTro.Windows.Forms.RichTextLabel();
@@ -170,16 +170,16 @@ namespace QuabeTro.Constable.EnterpriseLibrary.Installers
       this._entLibInstallDirLabel.TabIndex = 1;
       this._entLibInstallDirLabel.Text = "&Enterprise Library installation directory:";
       //
-      // richTextLabel2
+      // _copyrightText
       //
-      this.richTextLabel2.BackColor = System.Drawing.SystemColors.Window;
-      this.richTextLabel2.BorderStyle = System.Windows.Forms.BorderStyle.None;
-      this.richTextLabel2.Location = new System.Drawing.Point(224, 256);
-      this.richTextLabel2.Name = "richTextLabel2";
-      this.richTextLabel2.RtfResourceName = "QuabeTro.Constable.EnterpriseLibrary.Installers.s_Copyright.rtf";
-      this.richTextLabel2.Size = new System.Drawing.Size(384, 16);
-      this.richTextLabel2.TabIndex = 7;
-      this.richTextLabel2.TabStop = false;
+      this._copyrightText.BackColor = System.Drawing.SystemColors.Window;
+      this._copyrightText.BorderStyle = System.Windows.Forms.BorderStyle.None;
+      this._copyrightText.Location = new System.Drawing.Point(224, 256);
+      this._copyrightText.Name = "_copyrightText";
+      this._copyrightText.RtfResourceName = "QuabeTro.Constable.EnterpriseLibrary.Installers.s_Copyright.rtf";
+      this._copyrightText.Size = new System.Drawing.Size(384, 16);
+      this._copyrightText.TabIndex = 7;
+      this._copyrightText.TabStop = false;
       //
       // _initTimer
       //
@@ -233,7 +233,7 @@ namespace QuabeTro.Constable.EnterpriseLibrary.Installers
       this.ClientSize = new System.Drawing.Size(618, 279);
       this.Controls.Add(this._viewReadMe);
       this.Controls.Add(this._copyCazeProviderLabel);
-      this.Controls.Add(this.richTextLabel2);
+      this.Controls.Add(this._copyrightText);
       this.Controls.Add(this._browseEntLibInstallDir);
       this.Controls.Add(this._entLibInstallDir);
       this.Controls.Add(this._entLibInstallDirLabel);
@@ -553,7 +553,7 @@ namespace QuabeTro.Constable.EnterpriseLibrary.Installers
 			try
 			{
 				Cursor.Current = Cursors.WaitCursor;
-				bool allFilesCopied = CopyFiles2();
+				bool allFilesCopied = CopyFiles();
 				Cursor.Current = Cursors.Default;
 
 				string targetDir = GetTargetDirectory();
@@ -643,7 +643,7 @@ namespace QuabeTro.Constable.EnterpriseLibrary.Installers
 			return Registry.LocalMachine.CreateSubKey("Software\\QuabeTro\\Constable\\EntLib");
 		}
 
-		private bool CopyFiles2()
+		private bool CopyFiles()
 		{
 			try
 			{
