@@ -5,8 +5,6 @@ using System.Configuration.Install;
 using System.Diagnostics;
 using System.IO;
 using System.Reflection;
-using System.Runtime.CompilerServices;
-using System.Security;
 using System.Windows.Forms;
 
 namespace QuabeTro.Constable.EnterpriseLibrary.Installers
@@ -45,7 +43,7 @@ namespace QuabeTro.Constable.EnterpriseLibrary.Installers
                 else
                 {
                     ProcessStartInfo startInfo = new ProcessStartInfo(Path.Combine(GetThisDirectory(), "QuabeTro.Constable.EnterpriseLibrary.Installers.Shell.exe"));
-                    Process process = Process.Start(startInfo);
+                    Process.Start(startInfo);
                 }
             }
             catch (Exception ex)

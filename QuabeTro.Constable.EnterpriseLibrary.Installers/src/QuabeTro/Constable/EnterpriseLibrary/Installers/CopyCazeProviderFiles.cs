@@ -272,7 +272,7 @@ namespace QuabeTro.Constable.EnterpriseLibrary.Installers
 						if (value != null && value.GetType().Equals(typeof(string)))
 						{
 							installDir = (string) value;
-							if (!Directory.Exists((string) value))
+							if (!Directory.Exists(installDir))
 								installDir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ProgramFiles), @"QuabeTro\Constable");
 						}
 					}
@@ -614,8 +614,7 @@ namespace QuabeTro.Constable.EnterpriseLibrary.Installers
 
 		private string[] GetCopyFilesTargetDirectoryEntries()
 		{
-			string[] entries;
-			entries = new string[0];
+			string[] entries = new string[0];
 	
 			try
 			{
@@ -669,15 +668,15 @@ namespace QuabeTro.Constable.EnterpriseLibrary.Installers
 
 				Debug.Assert(sourceFiles.Count == targetFiles.Count);
 
-				ShellLib.ShellFileOperation fileOperation = new ShellLib.ShellFileOperation();
+				ShellFileOperation fileOperation = new ShellFileOperation();
 				
 				fileOperation.Operation = ShellFileOperation.FileOperations.FO_COPY;
 				fileOperation.OperationFlags = ShellFileOperation.ShellFileOperationFlags.FOF_MULTIDESTFILES | ShellFileOperation.ShellFileOperationFlags.FOF_NOCONFIRMMKDIR;
 				fileOperation.OwnerWindow = Handle;
 				fileOperation.ProgressTitle = "Copying CAZE provider files...";
-				fileOperation.SourceFiles = (string[]) Array.CreateInstance(typeof(string), sourceFiles.Count);
+				fileOperation.SourceFiles = new string[sourceFiles.Count];
 				sourceFiles.CopyTo(fileOperation.SourceFiles);
-				fileOperation.DestFiles = (string[]) Array.CreateInstance(typeof(string), targetFiles.Count);
+				fileOperation.DestFiles = new string[targetFiles.Count];
 				targetFiles.CopyTo(fileOperation.DestFiles);
 
 				return fileOperation.DoOperation();
@@ -721,7 +720,7 @@ namespace QuabeTro.Constable.EnterpriseLibrary.Installers
 				e.Handled = true;
 			}
 			else
-				if (e.KeyData == ((Keys) (Keys.Control | Keys.F)))
+				if (e.KeyData == (Keys.Control | Keys.F))
 			{
 				_initTimer.Start();
 				e.Handled = true;

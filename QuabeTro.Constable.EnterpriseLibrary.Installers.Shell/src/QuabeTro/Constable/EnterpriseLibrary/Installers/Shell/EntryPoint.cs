@@ -44,7 +44,7 @@ namespace QuabeTro.Constable.EnterpriseLibrary.Installers.Shell
 
 				Type installerType = Type.GetType(invokerType, true, true);
 
-				Debug.Assert(!(installerType == null));
+				Debug.Assert(installerType != null);
 
 				ConstructorInfo ci = installerType.GetConstructor(Type.EmptyTypes);
 				if (ci == null)
@@ -63,7 +63,7 @@ namespace QuabeTro.Constable.EnterpriseLibrary.Installers.Shell
 				
 				// Start the installer.
 				Hashtable state = new Hashtable(1);
-				state.Add("$Invoker", typeof(EntryPoint).AssemblyQualifiedName);
+				state.Add(CazeInstaller.InvokerKey, typeof(EntryPoint).AssemblyQualifiedName);
 				installer.Install(state);
 
 				return 0;
@@ -86,7 +86,7 @@ namespace QuabeTro.Constable.EnterpriseLibrary.Installers.Shell
 			{
 				AssemblyProductAttribute pa = GetCustomAttribute(typeof(AssemblyProductAttribute)) as AssemblyProductAttribute;
 
-				Debug.Assert(!(pa == null));
+				Debug.Assert(pa != null);
 
 				return pa.Product;
 			}
@@ -99,14 +99,14 @@ namespace QuabeTro.Constable.EnterpriseLibrary.Installers.Shell
 				AssemblyCopyrightAttribute ca = GetCustomAttribute(typeof(AssemblyCopyrightAttribute)) 
 					as AssemblyCopyrightAttribute;
 
-				Debug.Assert(!(ca == null));
+				Debug.Assert(ca != null);
 
 				return ca.Copyright;
 			}
 		}
 		private static Attribute GetCustomAttribute(Type attrType)
 		{
-			Debug.Assert(!(attrType == null));
+			Debug.Assert(attrType != null);
 
 			object[] attr = Assembly.GetEntryAssembly().GetCustomAttributes(attrType, false);
 			if ((attr != null) && (attr.Length > 0))
